@@ -1,0 +1,34 @@
+// Stand-in for the Noah system's host side: the one in-memory Noah of the process. Only tests
+// and the example call it. Not the real Noah.
+using System.Collections.Generic;
+
+namespace Himsa.Noah.Modules
+{
+    public static class NoahHost
+    {
+        public static List<RegistrationData> Modules { get; } = new List<RegistrationData>();
+
+        public static List<ModuleAPI> Connected { get; } = new List<ModuleAPI>();
+
+        /// <summary>
+        /// The patient the user picks in Noah's patient picker; null when the user cancels.
+        /// </summary>
+        public static Patient PatientToPick { get; set; }
+
+        public static LaunchInfo Launch { get; set; } = new LaunchInfo();
+
+        /// <summary>
+        /// Noah closing: each connected module that accepts is told CLOSE.
+        /// </summary>
+        public static void Close()
+        {
+            foreach (ModuleAPI module in Connected.ToArray())
+            {
+                if (module.Handler.AcceptToDisconnect())
+                {
+                    module.EventPublisher.Raise(module, NotificationType.CLOSE);
+                }
+            }
+        }
+    }
+}
