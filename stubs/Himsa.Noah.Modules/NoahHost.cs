@@ -30,5 +30,34 @@ namespace Himsa.Noah.Modules
                 }
             }
         }
+
+        /// <summary>
+        /// Noah switching the open patient, when every connected module's handler agrees: a
+        /// module that follows patient switches gets the patient and SWITCH_PATIENT, any other
+        /// is told CLOSE.
+        /// </summary>
+        public static bool SwitchPatient(Patient patient)
+        {
+            foreach (ModuleAPI module in Connected)
+            {
+                if (!module.Handler.CanSwitchPatient())
+                {
+                    return false;
+                }
+            }
+            foreach (ModuleAPI module in Connected.ToArray())
+            {
+                if (module.FollowPatientSwitch)
+                {
+                    module.CurrentPatient = patient;
+                    module.EventPublisher.Raise(module, NotificationType.SWITCH_PATIENT);
+                }
+                else
+                {
+                    module.EventPublisher.Raise(module, NotificationType.CLOSE);
+                }
+            }
+            return true;
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Himsa.Noah.Modules;
 using Newtonsoft.Json.Linq;
@@ -24,6 +25,13 @@ namespace NoahDll.Tests
             + "<ToneThresholdAudiogram><AudMeasurementConditions><StimulusSignalOutput>InsertPhoneLeft</StimulusSignalOutput></AudMeasurementConditions>"
             + "<TonePoints><StimulusFrequency>2000</StimulusFrequency><StimulusLevel>45</StimulusLevel></TonePoints></ToneThresholdAudiogram>"
             + "</Audiogram>";
+
+        // The host side of the User32 stand-in (stubs/User32).
+        [DllImport("User32.dll")]
+        private static extern int OpenWindow(string title);
+
+        [DllImport("User32.dll")]
+        private static extern int GetLastMessage(int hwnd, out IntPtr dwData, byte[] buffer, int size);
 
         public NSNoahTests()
         {
@@ -199,6 +207,39 @@ namespace NoahDll.Tests
             noah.SelectClient();
             Assert.Equal("", noah.LoadFitData(-5));
             Assert.Equal("", noah.ModFitAction("fit", "pub", "pri", -5));
+        }
+    
+        [Fact]
+        public void SwitchingPatientTellsTheFittingWindow()
+        {
+            NSNoah noah = ConnectedFitting();
+            NoahHost.PatientToPick = MakePatient("Ann");
+            noah.SelectClient();
+
+            // With no fitting window open the switch still goes ahead.
+            Assert.True(NoahHost.SwitchPatient(MakePatient("Bob")));
+            Assert.Equal("Bob", (string)JObject.Parse(noah.GetClientData())["msg"]["firstname"]);
+
+            int window = OpenWindow("BribeTroFitForm2");
+            Assert.True(NoahHost.SwitchPatient(MakePatient("Cid")));
+            byte[] message = new byte[32];
+            Assert.Equal(14, GetLastMessage(window, out IntPtr dwData, message, message.Length));
+            Assert.Equal(100, (int)dwData);
+            Assert.Equal("SwitchPatient\0", Encoding.ASCII.GetString(message, 0, 14));
+            Assert.Equal("Cid", (string)JObject.Parse(noah.GetClientData())["msg"]["firstname"]);
+        }
+
+        [Fact]
+        public void SwitchingPatientDisconnectsWhenAsked()
+        {
+            NSNoah noah = new NSNoah();
+            noah.SetSwitchPatientDisconnect(true);
+            noah.Register2Noah4("Fit", 0, "fit.exe", "btn.dll");
+            noah.Connect2Noah(0);
+
+            Assert.True(NoahHost.SwitchPatient(MakePatient("Bob")));
+
+            Assert.Empty(NoahHost.Connected);
         }
     }
 }
