@@ -43,7 +43,7 @@ int OpenWindow(const char *title)
 /* Returns the handle of the open window with the title, else 0; the class name is not read. */
 int FindWindow(const char *className, const char *windowName)
 {
-    for (int i = 0; i < windowCount && windowName != NULL; i++)
+    for (int i = 0; i < windowCount; i++)
     {
         if (strcmp(windows[i].title, windowName) == 0)
         {
@@ -56,13 +56,13 @@ int FindWindow(const char *className, const char *windowName)
 /* Keeps a WM_COPYDATA message to an open window as its last message; returns 1 when kept. */
 int SendMessage(int hwnd, int msg, int wParam, const COPYDATASTRUCT *lParam)
 {
-    if (hwnd < 1 || hwnd > windowCount || msg != WM_COPYDATA || lParam->cbData < 0)
+    if (hwnd < 1 || hwnd > windowCount || msg != WM_COPYDATA)
     {
         return 0;
     }
     Window *window = &windows[hwnd - 1];
     free(window->data);
-    window->data = malloc(lParam->cbData > 0 ? lParam->cbData : 1);
+    window->data = malloc(lParam->cbData);
     memcpy(window->data, lParam->lpData, lParam->cbData);
     window->cbData = lParam->cbData;
     window->dwData = lParam->dwData;

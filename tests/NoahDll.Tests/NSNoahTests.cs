@@ -41,7 +41,7 @@ namespace NoahDll.Tests
             NoahHost.Launch = new LaunchInfo();
         }
 
-        internal static Patient MakePatient(string firstName)
+        private static Patient MakePatient(string firstName)
         {
             Patient patient = new Patient { Id = 7, FirstName = firstName, LastName = "Lee", Number = "P-7", BirthDate = new DateTime(1950, 3, 4), Gender = "F" };
             Session session = new Session { CreateDate = new DateTime(2020, 1, 2) };
@@ -55,7 +55,7 @@ namespace NoahDll.Tests
             return patient;
         }
 
-        internal static NSNoah ConnectedFitting()
+        private static NSNoah ConnectedFitting()
         {
             NSNoah noah = new NSNoah();
             noah.Register2Noah4("Fit", 0, "fit.exe", "btn.dll");
