@@ -208,7 +208,7 @@ namespace NoahDll.Tests
             Assert.Equal("", noah.LoadFitData(-5));
             Assert.Equal("", noah.ModFitAction("fit", "pub", "pri", -5));
         }
-    
+
         [Fact]
         public void SwitchingPatientTellsTheFittingWindow()
         {
