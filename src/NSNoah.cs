@@ -325,9 +325,9 @@ namespace NoahDll
 
         /// <summary>
         /// Unregisters the module chosen by the most recent successful Connect. Before any Connect
-        /// this is 0. Every failure is swallowed, so the caller cannot tell whether it worked.
+        /// this is 0. Returns 0 after UnRegisterModule returns and 1 when it fails.
         /// </summary>
-        public void UnregisterFromNoah4()
+        public int UnregisterFromNoah4()
         {
             try
             {
@@ -335,9 +335,11 @@ namespace NoahDll
                 {
                     reg.UnRegisterModule(ManufactureID, CurrentManufactureModuleID);
                 }
+                return 0;
             }
             catch (Exception )
             {
+                return 1;
             }
         }
         #endregion
@@ -1006,21 +1008,28 @@ namespace NoahDll
         public string LoadFitData(int FitID)
         {
             string dataString = "";
-            foreach (Session session in moduleAPI.CurrentPatient.Sessions)
+            try
             {
-                // The outer loop stops only once something has been found. If a match has empty
-                // private data, the search goes on through later sessions.
-                if (dataString != "") { break; }
-
-                foreach (Himsa.Noah.Modules.Action action in session.Actions)
+                foreach (Session session in moduleAPI.CurrentPatient.Sessions)
                 {
-                    if (action.Id == FitID)
+                    // The outer loop stops only once something has been found. If a match has empty
+                    // private data, the search goes on through later sessions.
+                    if (dataString != "") { break; }
+
+                    foreach (Himsa.Noah.Modules.Action action in session.Actions)
                     {
-                        byte[] bufd = action.GetPrivateData();
-                        dataString = Encoding.UTF8.GetString(bufd);
-                        break;
+                        if (action.Id == FitID)
+                        {
+                            byte[] bufd = action.GetPrivateData();
+                            dataString = Encoding.UTF8.GetString(bufd);
+                            break;
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                dataString = new JObject(new JProperty("success", 1), new JProperty("msg", ex.ToString())).ToString();
             }
             return dataString;
         }
@@ -1055,6 +1064,10 @@ namespace NoahDll
                         }
                     }
 
+                }
+                if (dataString == "")
+                {
+                    dataString = new JObject(new JProperty("success", 1), new JProperty("msg", "NotFound")).ToString();
                 }
             }
             catch (Exception ex) 

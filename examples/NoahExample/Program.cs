@@ -34,8 +34,7 @@ namespace NoahExample
             Console.WriteLine("GetClientData: " + noah.GetClientData());
             noah.DisconnectFromNoah();
             Console.WriteLine("DisconnectFromNoah: done");
-            noah.UnregisterFromNoah4();
-            Console.WriteLine("UnregisterFromNoah4: done");
+            Console.WriteLine("UnregisterFromNoah4: " + noah.UnregisterFromNoah4());
             return 0;
         }
     }

@@ -206,7 +206,7 @@ namespace NoahDll.Tests
             NoahHost.PatientToPick = MakePatient("Ann");
             noah.SelectClient();
             Assert.Equal("", noah.LoadFitData(-5));
-            Assert.Equal("", noah.ModFitAction("fit", "pub", "pri", -5));
+            Assert.Equal(1, (int)JObject.Parse(noah.ModFitAction("fit", "pub", "pri", -5))["success"]);
         }
 
         [Fact]
