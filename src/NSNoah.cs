@@ -166,29 +166,29 @@ namespace NoahDll
                         {
                              // Category 0 declares data type codes 131 and 132 for both creating
                              // and showing data, each in standard format 100.
-                             DataTypeCode =(short) 131, DataFmtStd = (short)100      
+                             DataTypeCode = 131, DataFmtStd = 100      
                         },
                         new Himsa.Noah.Modules.Registration.DataType
                         {
-                             DataTypeCode =(short) 132, DataFmtStd = (short)100     
+                             DataTypeCode = 132, DataFmtStd = 100     
                         }
                         
                     },
                     ActionShow = new List<Himsa.Noah.Modules.Registration.DataType> {
                         new Himsa.Noah.Modules.Registration.DataType 
                         {
-                             DataTypeCode =(short) 131, DataFmtStd = (short)100      
+                             DataTypeCode = 131, DataFmtStd = 100      
                         },
                         new Himsa.Noah.Modules.Registration.DataType
                         {
-                             DataTypeCode =(short) 132, DataFmtStd = (short)100     
+                             DataTypeCode = 132, DataFmtStd = 100     
                         }
                     },
                     Protocols = null,
                     ModuleAlias = new List<Himsa.Noah.Modules.Registration.ModuleAlias> { 
                         new Himsa.Noah.Modules.Registration.ModuleAlias 
                         {
-                             ManufacturerId = (short)ManufactureID, ModuleId = (short)10
+                             ManufacturerId = ManufactureID, ModuleId = 10
                         }
                     },
                     IMCServer = "", UninstallCmd = ""
@@ -207,7 +207,7 @@ namespace NoahDll
                     // The finally block disposes the registration data on both the success and the
                     // exception path.
                     if (regData != null)
-                        ((IDisposable)regData).Dispose();
+                        regData.Dispose();
                 }
             }
             if (moduleCategory == 1)
@@ -228,24 +228,24 @@ namespace NoahDll
                         {
                              // Categories 1 and 2 create code 1 data in format 100, but show code
                              // 1 in formats 100 and 200.
-                             DataTypeCode =(short) 1, DataFmtStd = (short)100      
+                             DataTypeCode = 1, DataFmtStd = 100      
                         }
                     },
                     ActionShow = new List<Himsa.Noah.Modules.Registration.DataType> {
                         new Himsa.Noah.Modules.Registration.DataType 
                         {
-                            DataTypeCode =(short) 1, DataFmtStd = (short)100      
+                            DataTypeCode = 1, DataFmtStd = 100      
                         },
                         new Himsa.Noah.Modules.Registration.DataType
                         {
-                             DataTypeCode =(short) 1, DataFmtStd = (short)200     
+                             DataTypeCode = 1, DataFmtStd = 200     
                         }
                     },
                     Protocols = null,
                     ModuleAlias = new List<Himsa.Noah.Modules.Registration.ModuleAlias> { 
                         new Himsa.Noah.Modules.Registration.ModuleAlias 
                         {
-                             ManufacturerId = (short)ManufactureID, ModuleId = (short)2
+                             ManufacturerId = ManufactureID, ModuleId = 2
                         }
                     },
                     IMCServer = "", UninstallCmd = ""
@@ -262,7 +262,7 @@ namespace NoahDll
                 finally
                 {
                     if (regData != null)
-                        ((IDisposable)regData).Dispose();
+                        regData.Dispose();
                 }
             }
             if (moduleCategory == 2)
@@ -281,24 +281,24 @@ namespace NoahDll
                     ActionMake = new List<Himsa.Noah.Modules.Registration.DataType> { 
                         new Himsa.Noah.Modules.Registration.DataType
                         {
-                             DataTypeCode =(short) 1, DataFmtStd = (short)100      
+                             DataTypeCode = 1, DataFmtStd = 100      
                         }
                     },
                     ActionShow = new List<Himsa.Noah.Modules.Registration.DataType> {
                         new Himsa.Noah.Modules.Registration.DataType 
                         {
-                            DataTypeCode =(short) 1, DataFmtStd = (short)100      
+                            DataTypeCode = 1, DataFmtStd = 100      
                         },
                         new Himsa.Noah.Modules.Registration.DataType
                         {
-                             DataTypeCode =(short) 1, DataFmtStd = (short)200     
+                             DataTypeCode = 1, DataFmtStd = 200     
                         }
                     },
                     Protocols = null,
                     ModuleAlias = new List<Himsa.Noah.Modules.Registration.ModuleAlias> { 
                         new Himsa.Noah.Modules.Registration.ModuleAlias 
                         {
-                             ManufacturerId = (short)ManufactureID, ModuleId = (short)2
+                             ManufacturerId = ManufactureID, ModuleId = 2
                         }
                     },
                     IMCServer = "", UninstallCmd = ""
@@ -315,7 +315,7 @@ namespace NoahDll
                 finally
                 {
                     if (regData != null)
-                        ((IDisposable)regData).Dispose();
+                        regData.Dispose();
                 }
             }
             
@@ -979,7 +979,7 @@ namespace NoahDll
             {
                 Himsa.Noah.Modules.Action action = new Himsa.Noah.Modules.Action()
                 {
-                    DataType = new Himsa.Noah.Modules.DataType { Code = (short)133, Format = 0, FormatExt = 0 },
+                    DataType = new Himsa.Noah.Modules.DataType { Code = 133, Format = 0, FormatExt = 0 },
                     Description =FitDesc,
                     ActionGroup = actiondate
                 };
