@@ -448,11 +448,10 @@ namespace NoahDll
         {
             try
             {
-                Himsa.Noah.Modules.ConnectRes conRes;
                 // Any nonzero ConnectRes counts as failure and leaves ConnectedToNoah and
                 // CurrentManufactureModuleID unchanged. The last argument is the inverse of
                 // SwitchPatientDisconnect, so call SetSwitchPatientDisconnect before connecting.
-                if ((conRes = moduleAPI.Connect(ModuleID, this, false, !this.SwitchPatientDisconnect)) != 0)
+                if (moduleAPI.Connect(ModuleID, this, false, !this.SwitchPatientDisconnect) != 0)
                 {
                     return 1;
                 }
