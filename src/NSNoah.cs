@@ -32,7 +32,7 @@ namespace NoahDll
         /// 发送WM_COPYDATA消息
         /// </summary>
         [DllImport("User32.dll", EntryPoint = "SendMessage")]
-        public static extern int SendMessage(int hwnd, int msg, int wParam, ref COPYDATASTRUCT IParam);
+        public static extern int SendMessage(int hwnd, int msg, int wParam, ref COPYDATASTRUCT lParam);
 
         [DllImport("User32.dll", EntryPoint = "FindWindow")]
         public static extern int FindWindow(string lpClassName, string lpWindowName);
